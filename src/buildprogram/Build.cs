@@ -137,9 +137,9 @@ class Build
 
             List<NPath> configDirectories = new List<NPath>();
             if (!string.IsNullOrEmpty(settings.LibIl2Cpp))
-                configDirectories.Add((NPath)settings.LibIl2Cpp);
+                configDirectories.Add(settings.LibIl2Cpp);
             if (!string.IsNullOrEmpty(settings.External))
-                configDirectories.Add((NPath)settings.External);
+                configDirectories.Add(settings.External);
             foreach (NPath p in configDirectories)
                 foreach (NPath file in p.Contents(true).Where(f => f.Extension.ToLower() == "cpp" || f.Extension.ToLower() == "c" || f.Extension.ToLower() == "h"))
                     inputFiles.Add(file);
@@ -177,7 +177,7 @@ class Build
                 foreach (var cppfile in settings.AdditionalCppFiles.Select(f => f.ToNPath()))
                 {
                     var target = gcppdir.Combine(cppfile.FileName);
-                    Bee.Core.Backend.Current.AddAction("Copy Additional C++ File", new[] {(NPath)target},
+                    Bee.Core.Backend.Current.AddAction("Copy Additional C++ File", new[] {target},
                         new[] {cppfile},
                         Bee.Core.CopyTool.ExecutableStringForCopyOf(target, cppfile),
                         new string[0],
