@@ -115,10 +115,10 @@ class Build
             List<NPath> inputFiles = new List<NPath>();
             foreach (string file in settings.InputAssemblies)
                 inputFiles.Add(file);
-            foreach (NPath dp in settings.InputDirectories.Select(d => d.ToNPath()))
+            foreach (NPath inputDirectory in settings.InputDirectories.Select(d => d.ToNPath()))
             {
-                inputFiles.Add(dp);
-                foreach (NPath file in dp.Files().Where(f => f.HasExtension("dll", "exe")))
+                inputFiles.Add(inputDirectory);
+                foreach (NPath file in inputDirectory.Files().Where(f => f.HasExtension("dll", "exe")))
                     inputFiles.Add(file);
             }
 
@@ -173,10 +173,10 @@ class Build
 
             if (!settings.CompileCpp)
             {
-                var gcppdir = settings.GeneratedCppDir.ToNPath();
+                var generatedCppDir = settings.GeneratedCppDir.ToNPath();
                 foreach (var cppfile in settings.AdditionalCppFiles.Select(f => f.ToNPath()))
                 {
-                    var target = gcppdir.Combine(cppfile.FileName);
+                    var target = generatedCppDir.Combine(cppfile.FileName);
                     Bee.Core.Backend.Current.AddAction("Copy Additional C++ File", new[] {target},
                         new[] {cppfile},
                         Bee.Core.CopyTool.ExecutableStringForCopyOf(target, cppfile),
