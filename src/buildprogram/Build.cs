@@ -61,7 +61,6 @@ class Build
                 inputFiles.Add(file.ToString());
 
             string executeCommand;
-            var arguments = new List<string>();
             if (string.IsNullOrEmpty(settings.ManagedCli))
             {
                 executeCommand = settings.ToolPath;
@@ -70,14 +69,13 @@ class Build
             {
                 executeCommand = settings.ManagedCli + " " + settings.ToolPath;
             }
-            arguments.AddRange(settings.Arguments);
 
 
             Bee.Core.Backend.Current.AddAction("UnityLinker",
                 new NPath[] {}, //if we don't specify we don't directly write anything, our outputs will be influenced by our inputs
                 inputFiles.Select(a => a.ToNPath()).ToArray(),
                 executeCommand,
-                arguments.ToArray(),
+                settings.Arguments,
                 useResponseFile: true,
                 allowUnexpectedOutput: false,
                 targetDirectories: new[] {outputDir},
@@ -149,7 +147,6 @@ class Build
                     inputFiles.Add(file);
 
             string executeCommand;
-            var arguments = new List<string>();
             if (string.IsNullOrEmpty(settings.ManagedCli))
             {
                 executeCommand = settings.ToolPath;
@@ -158,13 +155,12 @@ class Build
             {
                 executeCommand = settings.ManagedCli + " " + settings.ToolPath;
             }
-            arguments.AddRange(settings.Arguments);
 
             Bee.Core.Backend.Current.AddAction("Il2Cpp",
                 settings.CompileCpp ? new[] {new NPath(settings.OutputPath)} : new NPath[0],
                 inputFiles.Distinct().ToArray(),
                 executeCommand,
-                arguments.ToArray(),
+                settings.Arguments,
                 useResponseFile: true,
                 allowUnexpectedOutput: true,
                 targetDirectories:
